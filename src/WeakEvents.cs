@@ -104,6 +104,38 @@ namespace Core.WeakEvents
 		}
 
 		/// <summary>
+		/// Subscribes a handler, holding its target only through a weak reference
+		/// </summary>
+		/// <param name="handler">The event handler to subscribe</param>
+		/// <param name="preventDuplicates">If true, a handler that is already subscribed is not added again</param>
+		public void Add(EventDelegate handler, bool preventDuplicates)
+		{
+			if (preventDuplicates && eventEntries.Exists(ee => ee.IsSame(handler)))
+			{
+				return;
+			}
+
+			// A static handler has no target, so its entry gets no reference.
+			var targetReference = handler.Target != null ? new WeakReference(handler.Target) : null;
+
+			eventEntries.Add(new EventEntry(handler.Method, targetReference));
+		}
+
+		/// <summary>
+		/// Unsubscribes one entry that matches the handler; a handler that is not subscribed is ignored
+		/// </summary>
+		/// <param name="handler">The event handler to unsubscribe</param>
+		public void Remove(EventDelegate handler)
+		{
+			var index = eventEntries.FindIndex(ee => ee.IsSame(handler));
+
+			if (index >= 0)
+			{
+				eventEntries.RemoveAt(index);
+			}
+		}
+
+		/// <summary>
 		/// Raises the event, invoking all registered handlers with the specified parameters
 		/// </summary>
 		/// <param name="parameters">The parameters to pass to the event handlers</param>

@@ -144,10 +144,18 @@ namespace Core.WeakEvents
 			// Removal waits until after the loop so indices stay valid while iterating.
 			var removeDeadEntries = false;
 			
-			// go backwards so any order of either raise or subscription changes is safe
-			for (var i = eventEntries.Count - 1; i >= 0; --i)
+			// go backwards over a copy so any order of either raise or subscription changes is safe
+			var entries = eventEntries.ToArray();
+
+			for (var i = entries.Length - 1; i >= 0; --i)
 			{
-				var entry = eventEntries[i];
+				var entry = entries[i];
+
+				// an entry that a handler removed during this raise is not invoked
+				if (eventEntries.Contains(entry) == false)
+				{
+					continue;
+				}
 					
 				// An exception from one handler is swallowed so the remaining handlers still run.
 				try

@@ -89,6 +89,30 @@ namespace Core.WeakEvents.Tests
 			Assert.Equal(2, first.received.Count);
 			Assert.Single(second.received);
 			Assert.Equal(2, staticCalls);
+
+			// a handler that removes earlier subscribers while the event is raised
+			var changing = new WeakEvent();
+			var kept = new Listener();
+			var removed = new Listener();
+			var removerRuns = 0;
+			WeakEvent.EventDelegate remover = () =>
+			{
+				removerRuns++;
+				changing.Remove(first.Receive);
+				changing.Remove(removed.Receive);
+			};
+
+			changing.Add(kept.Receive, false);
+			changing.Add(first.Receive, false);
+			changing.Add(removed.Receive, false);
+			changing.Add(remover, false);
+			changing.Raise();
+			GC.KeepAlive(remover);
+
+			Assert.Equal(1, removerRuns);
+			Assert.Equal(2, first.received.Count);
+			Assert.Empty(removed.received);
+			Assert.Single(kept.received);
 		}
 
 		[Fact]

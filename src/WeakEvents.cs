@@ -163,7 +163,7 @@ namespace Core.WeakEvents
 					var targetReference = entry.targetReference;
 
 					// A null reference marks a static handler, which is invoked without a target.
-					if (targetReference != null == false)
+					if (targetReference == null)
 					{
 						entry.targetMethod.Invoke(null, parameters);
 						

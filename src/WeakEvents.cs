@@ -141,7 +141,7 @@ namespace Core.WeakEvents
 		/// <param name="parameters">The parameters to pass to the event handlers</param>
 		protected void Raise(object[] parameters)
 		{
-			// Removal waits until after the loop so indices stay valid while iterating.
+			// Dead entries are purged in one pass after the loop.
 			var removeDeadEntries = false;
 			
 			// go backwards over a copy so any order of either raise or subscription changes is safe
